@@ -13,7 +13,7 @@ public class SolidModifierComponent : Component
 {
     private static bool IL_Loaded;
     private static ILHook? IL_Celeste_Player_Orig_Update;
-    private static ILHook? IL_Celeste_PLayer_Player_WallJumpCheck;
+    private static ILHook? IL_Celeste_Player_WallJumpCheck;
     public bool HasBeenBufferJumpedOn;
 
     /// <summary>
