@@ -81,7 +81,7 @@ public class SolidModifierComponent : Component
         }
     }
 
-    private static void Player_WallJump(On.Celeste.Player.orig_WallJump orig, global::Celeste.Player self, int dir)
+    private static void Player_WallJump(On.Celeste.Player.orig_WallJump orig, Player self, int dir)
     {
         SolidModifierComponent? currentActiveSolidModifier = iceCreamMapPackModule.Session.currentActiveSolidModifier;
         if (currentActiveSolidModifier != null)
