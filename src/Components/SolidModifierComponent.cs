@@ -155,10 +155,10 @@ public class SolidModifierComponent : Component
         if (!self.ClimbBoundsCheck(dir)) return false;
         if (self.Scene.Tracker.GetComponents<SolidModifierComponent>().Count == 0) return false;
         
-        var velocity = Math.Abs(self.Speed.X) * Engine.DeltaTime;
+        var travel = Math.Abs(self.Speed.X) * Engine.DeltaTime;
         // Probe one frame of travel plus a pixel, at least 3: speed 300 at 1/60 s travels 5,
         // giving 6.
-        var width = Math.Max(3f, (float)Math.Ceiling(velocity) + 1f);
+        var width = Math.Max(3f, (float)Math.Ceiling(travel) + 1f);
         var xPos = dir > 0 ? self.Collider.AbsoluteRight : self.Collider.AbsoluteLeft - width;
         var probeRect = new Rectangle((int)xPos, (int)self.Collider.AbsoluteTop, (int)width, (int)self.Collider.Height);
 
@@ -174,12 +174,12 @@ public class SolidModifierComponent : Component
                 closestSolid = solid;
             }
         }
-        if (closestSolid?.Get<SolidModifierComponent>() is { } model)
+        if (closestSolid?.Get<SolidModifierComponent>() is { } modifier)
         {
             // A climb blocker at that edge cancels the early jump.
             if (!ClimbBlocker.EdgeCheck(self.SceneAs<Level>(), self, dir * (int)width))
             {
-                iceCreamMapPackModule.Session.currentActiveSolidModifier = model;
+                iceCreamMapPackModule.Session.currentActiveSolidModifier = modifier;
                 return true;
             }
         }
