@@ -72,11 +72,10 @@ public class SolidModifierComponent : Component
             iceCreamMapPackModule.Session.currentActiveSolidModifier = null;
             // The bonus needs a flag armed by a horizontal collision and is spent after one use.
             if (!iceCreamMapPackModule.Session.safeCornerboostReady) return;
-            float wallSpeedRetained = self.wallSpeedRetained;
             // Adds 40 only when input points the same way as the retained speed, e.g. retained 200
             // with MoveX 1 gives 240.
-            if ((int)Input.MoveX == Math.Sign(wallSpeedRetained))
-                self.wallSpeedRetained = wallSpeedRetained + 40f * (int)Input.MoveX;
+            if ((int)Input.MoveX == Math.Sign(self.wallSpeedRetained))
+                self.wallSpeedRetained += 40f * (int)Input.MoveX;
             iceCreamMapPackModule.Session.safeCornerboostReady = false;
         }
     }
